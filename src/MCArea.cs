@@ -166,6 +166,8 @@ public class MCArea : MonoBehaviour
 
     void DrawCubesJob()
     {
+        // the shown mesh is destroyed when the new one replaces it, in LateUpdate
+        if (mesh != meshFilter.sharedMesh) Destroy(mesh);
         mesh = new Mesh();
 
         terraGenJob = new TerrainGenerationJob
@@ -206,6 +208,7 @@ public class MCArea : MonoBehaviour
 
             mesh.uv2 = jUVs.ToArray();
 
+            Destroy(meshFilter.sharedMesh);
             meshFilter.sharedMesh = mesh;
             meshCollider.sharedMesh = mesh;
 
@@ -233,6 +236,8 @@ public class MCArea : MonoBehaviour
         voxelDensities.Dispose();
         voxelMaterials.Dispose();
         points.Dispose();
+
+        Destroy(mesh);
     }
 
     public float ModifyBlock(int3 localBlock, float modifier, bool isAbsolute = false)
@@ -263,6 +268,7 @@ public class MCArea : MonoBehaviour
 
     public void DrawCubes()
     {
+        Destroy(mesh);
         mesh = new Mesh();
 
         mesh.subMeshCount = materialSize;

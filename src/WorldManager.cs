@@ -50,7 +50,7 @@ public class WorldManager : MonoBehaviour
 	{
 		int3 currentWorldPos = (int3)math.floor((float3)player.position / areaSize);
 
-		if (!currentWorldPos.Equals(oldWorldPos))
+		if (!currentWorldPos.Equals(oldWorldPos) || activeAreas.Count == 0)
 		{
 			ManageAreas(currentWorldPos);
 			oldWorldPos = currentWorldPos;

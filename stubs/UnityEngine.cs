@@ -10,6 +10,16 @@ namespace UnityEngine
 	public class Object
 	{
 		public string name;
+		internal bool destroyed;
+
+		// as in Unity, a destroyed object compares equal to null
+		public static bool operator ==(Object a, Object b)
+		{
+			bool aGone = a is null || a.destroyed, bGone = b is null || b.destroyed;
+			return aGone || bGone ? aGone && bGone : ReferenceEquals(a, b);
+		}
+
+		public static bool operator !=(Object a, Object b) => !(a == b);
 
 		// a live copy: every component a new instance of its type with its public fields copied, then Awake
 		public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation, Transform parent)
@@ -34,9 +44,9 @@ namespace UnityEngine
 		}
 
 		// the object goes at the end of the frame
-		public static void Destroy(GameObject obj)
+		public static void Destroy(Object obj)
 		{
-			if (!Engine.destroyQueue.Contains(obj))
+			if (obj is not null && !Engine.destroyQueue.Contains(obj))
 			{
 				Engine.destroyQueue.Add(obj);
 			}
@@ -184,7 +194,7 @@ namespace UnityEngine
 	// stand-in only: the host's side of the player loop
 	public static class Engine
 	{
-		internal static readonly List<GameObject> destroyQueue = new();
+		internal static readonly List<Object> destroyQueue = new();
 
 		// one frame: Start where it is due, Update, LateUpdate on active objects, then the frame's Destroy calls
 		public static void RunFrame()
@@ -206,11 +216,12 @@ namespace UnityEngine
 				}
 			}
 
-			foreach (GameObject go in destroyQueue)
+			foreach (GameObject go in destroyQueue.OfType<GameObject>().ToList())
 			{
 				go.components.OfType<MonoBehaviour>().Where(b => b.awoken).ToList().ForEach(b => Send(b, "OnDestroy"));
 				GameObject.scene.Remove(go);
 			}
+			destroyQueue.ForEach(obj => obj.destroyed = true);
 			destroyQueue.Clear();
 			Input.down.Clear();
 		}

@@ -65,6 +65,12 @@ public class JobTests
 		Assert.All(areas, a => Assert.NotNull(a.GetComponent<MeshFilter>().sharedMesh));
 		Assert.Contains(areas, a => a.GetComponent<MeshFilter>().sharedMesh.triangles.Length > 0);
 		Assert.Equal(1, fresh.controller.m_GravityMultiplier);
+
+		// a start in area (0, 0, 0)
+		Game atZero = new Game();
+		atZero.Run(new StringReader("at 8 8 8\nframes 4"), TextWriter.Null);
+		Assert.Equal(27, Object.FindObjectsOfType<MCArea>(false).Length);
+		Assert.Equal(1, atZero.controller.m_GravityMultiplier);
 	}
 
 	[Fact]
@@ -79,6 +85,8 @@ public class JobTests
 		Dictionary<string, Mesh> onMainThread = Meshes();
 		Assert.All(onMainThread.Values, m => Assert.Null(m.colors32));
 		Assert.Equal(Triangles(byJob), Triangles(onMainThread));
+		// each replaced mesh is destroyed
+		Assert.All(byJob.Values, m => Assert.True(m == null));
 	}
 
 	[Fact]
@@ -90,8 +98,10 @@ public class JobTests
 		float dug = BlockSum(aim);
 		Assert.True(dug < before);
 
+		Mesh dropped = Area(1, 0, 0).GetComponent<MeshFilter>().sharedMesh;
 		Play("at -8 10 8\nframes 3");
 		Assert.Null(GameObject.Find("MCArea[1, 0, 0]"));
+		Assert.True(dropped == null);
 		Assert.NotNull(GameObject.Find("MCArea[-2, 0, 0]"));
 		Assert.Contains("areas active 27 kept 0 ", Play("show"));
 
@@ -167,10 +177,12 @@ public class JobTests
 	[Fact]
 	public void ANewIsoLevelRemeshesTheAreasAndMakesThePlayerJump()
 	{
-		Vector3[] before = Triangles(Meshes());
+		Dictionary<string, Mesh> meshes = Meshes();
+		Vector3[] before = Triangles(meshes);
 		Assert.False(game.controller.m_Jump);
 		Play("set isoLevel 0.3\nframes 3");
 		Assert.NotEqual(before, Triangles(Meshes()));
+		Assert.All(meshes.Values, m => Assert.True(m == null));
 		Assert.All(Object.FindObjectsOfType<MCArea>(false), a => Assert.Equal(0.3f, a.isoLevel));
 		Assert.True(game.controller.m_Jump);
 	}
