@@ -116,9 +116,9 @@ public class DiggerPlayer : MonoBehaviour
     {
         int3 worldBlockOrigin = (int3)math.floor(hitInfo.point);
 
-        digBlockGO.transform.position = new Vector3((float)worldBlockOrigin.x + 0.5f,
-            (float)worldBlockOrigin.y + 0.5f,
-            (float)worldBlockOrigin.z + 0.5f);
+        digBlockGO.transform.position = new Vector3(worldBlockOrigin.x + 0.5f,
+            worldBlockOrigin.y + 0.5f,
+            worldBlockOrigin.z + 0.5f);
         digBlockGO.SetActive(true);
 
         for (int x = 0; x <= 1; x++)

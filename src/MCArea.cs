@@ -54,7 +54,7 @@ public class MCArea : MonoBehaviour
 
     List<Vector3> vertices = new();
     List<int> triangles = new();
-    System.Collections.Generic.List<int>[] subtris;
+    List<int>[] subtris;
 
     int[] vlist = new int[12];
 
@@ -103,11 +103,11 @@ public class MCArea : MonoBehaviour
         mesh = new Mesh();
 
         materialSize = meshRenderer.materials.Length;
-        subtris = new System.Collections.Generic.List<int>[materialSize];
+        subtris = new List<int>[materialSize];
 
         for (int i = 0; i < subtris.Length; i++)
         {
-            subtris[i] = new System.Collections.Generic.List<int>();
+            subtris[i] = new List<int>();
         }
 
         voxelSizeXY = voxelSize.x * voxelSize.y;
@@ -278,8 +278,7 @@ public class MCArea : MonoBehaviour
 
         Vector3 InterpolateVerts(Vector3 p1, Vector3 p2, float value0, float value1)
         {
-            float alpha = 0.5f;
-            alpha = (isoLevel - value0) / (value1 - value0);
+            float alpha = (isoLevel - value0) / (value1 - value0);
 
             return Vector3.Lerp(p1, p2, alpha);
         }
@@ -415,7 +414,7 @@ public class MCArea : MonoBehaviour
 
                     for (int i = 0; i < 8; i++)
                     {
-                        cornerNormals[i] = GetCornerNormal((Vector3)points[cornerIndices[i]]);
+                        cornerNormals[i] = GetCornerNormal(points[cornerIndices[i]]);
                     }
 
                     if ((EdgeFlags & 1) != 0)

@@ -102,7 +102,7 @@ public class NoiseGenerator : MonoBehaviour
 			else
 				materials[index] = 0;
 
-			return densitySdf; ;
+			return densitySdf;
 		}
 
 		public void Execute(int index)
@@ -149,8 +149,6 @@ public class NoiseGenerator : MonoBehaviour
     /// <param name="points">unfilled vertices, where it will be populated with world space vertex positions</param>
     public static JobHandle GenerateMap3D(int3 size, int3 worldPos, float scale, float amplitude, NativeArray<float> map, NativeArray<byte> materials, NativeArray<float3> points)
 	{
-		Unity.Mathematics.Random prng = new Unity.Mathematics.Random(15);
-
 		GenerateMap3DJob map3DJob = new GenerateMap3DJob
 		{
 			map = map,
@@ -160,7 +158,7 @@ public class NoiseGenerator : MonoBehaviour
 			amplitude = amplitude,
 			size = size,
 			worldPos = worldPos,
-			prng = prng
+			prng = new Unity.Mathematics.Random(15)
 		};
 
 		return map3DJob.Schedule(map.Length, 1);

@@ -89,8 +89,8 @@ public struct TerrainGenerationJob : IJob
 		Color col1 = new Color32();
 		Color col2 = new Color32();
 
-		col1[(int)voxelMaterials[cornerIndices[ci1]]] = 255;
-		col2[(int)voxelMaterials[cornerIndices[ci2]]] = 255;
+		col1[voxelMaterials[cornerIndices[ci1]]] = 255;
+		col2[voxelMaterials[cornerIndices[ci2]]] = 255;
 
 		colors.Add(InterpolateColors(col1, col2, cornerDensities[ci1], cornerDensities[ci2]));
 

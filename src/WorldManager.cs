@@ -97,7 +97,7 @@ public class WorldManager : MonoBehaviour
 		{
 			if (inactiveAreas.ContainsKey(worldPos))
 			{
-				MCArea inactiveArea = (MCArea)inactiveAreas[worldPos];
+				MCArea inactiveArea = inactiveAreas[worldPos];
 				activeAreas.Add(inactiveArea.worldPosition, inactiveArea);
 				inactiveArea.gameObject.SetActive(true);
 				inactiveAreas.Remove(worldPos);
@@ -112,9 +112,8 @@ public class WorldManager : MonoBehaviour
 	void SpawnArea(int3 worldPos)
 	{
 		Vector3 pos = new Vector3((worldPos.x * areaSize.x), (worldPos.y * areaSize.y), (worldPos.z * areaSize.z));
-		MCArea mca;
 
-		mca = Instantiate(mcAreaPrefab, pos, transform.rotation, transform).GetComponent<MCArea>();
+		MCArea mca = Instantiate(mcAreaPrefab, pos, transform.rotation, transform).GetComponent<MCArea>();
 		mca.voxelSize = areaSize + 3;
 		mca.isoLevel = isoLevel;
 		mca.noiseScale = noiseScale;
