@@ -347,7 +347,7 @@ public class MCArea : MonoBehaviour
                         index0 + voxelSize.x + voxelSizeXY,
                     };
 
-                    int cubeindex = 0;
+                    int cubeIndex = 0;
 
                     for (int i = 0; i < 8; i++)
                     {
@@ -355,7 +355,7 @@ public class MCArea : MonoBehaviour
 
                         if (cornerDensities[i] < isoLevel)
                         {
-                            cubeindex |= (int)Mathf.Pow(2, i);
+                            cubeIndex |= (int)Mathf.Pow(2, i);
                         }
                     }
 
@@ -369,8 +369,8 @@ public class MCArea : MonoBehaviour
                         }
                     }
 
-                    int EdgeFlags = MCLookupTables.EdgeTable[cubeindex];
-                    if (EdgeFlags == 0)
+                    int edgeFlags = MCLookupTables.EdgeTable[cubeIndex];
+                    if (edgeFlags == 0)
                     {
                         if (yCache.Count > 0 && index0 == yCache[0].index + voxelSize.x)
                         {
@@ -417,73 +417,73 @@ public class MCArea : MonoBehaviour
                         cornerNormals[i] = GetCornerNormal(points[cornerIndices[i]]);
                     }
 
-                    if ((EdgeFlags & 1) != 0)
+                    if ((edgeFlags & 1) != 0)
                     {
                         vlist[0] = yCache_.A != -1 ? yCache_.A : zCache_.A != -1 ? zCache_.A : GenerateVertex(0, 1);
                     }
 
-                    if ((EdgeFlags & 2) != 0)
+                    if ((edgeFlags & 2) != 0)
                     {
                         vlist[1] = zCache_.B != -1 ? zCache_.B : GenerateVertex(1, 2);
                         sideCache.A = vlist[1];
                     }
 
-                    if ((EdgeFlags & 4) != 0)
+                    if ((edgeFlags & 4) != 0)
                     {
                         vlist[2] = zCache_.C != -1 ? zCache_.C : GenerateVertex(3, 2);
                         bottomCache.A = vlist[2];
                     }
 
-                    if ((EdgeFlags & 8) != 0)
+                    if ((edgeFlags & 8) != 0)
                     {
                         vlist[3] = lastXCache.A != -1 ? lastXCache.A : zCache_.D != -1 ? zCache_.D : GenerateVertex(0, 3);
                     }
 
-                    if ((EdgeFlags & 16) != 0)
+                    if ((edgeFlags & 16) != 0)
                     {
                         vlist[4] = yCache_.B != -1 ? yCache_.B : GenerateVertex(4, 5);
                         topCache.A = vlist[4];
                     }
 
-                    if ((EdgeFlags & 32) != 0)
+                    if ((edgeFlags & 32) != 0)
                     {
                         vlist[5] = GenerateVertex(5, 6);
                         sideCache.B = vlist[5];
                         topCache.B = vlist[5];
                     }
 
-                    if ((EdgeFlags & 64) != 0)
+                    if ((edgeFlags & 64) != 0)
                     {
                         vlist[6] = GenerateVertex(7, 6);
                         bottomCache.B = vlist[6];
                         topCache.C = vlist[6];
                     }
 
-                    if ((EdgeFlags & 128) != 0)
+                    if ((edgeFlags & 128) != 0)
                     {
                         vlist[7] = lastXCache.B != -1 ? lastXCache.B : GenerateVertex(4, 7);
                         topCache.D = vlist[7];
                     }
 
-                    if ((EdgeFlags & 256) != 0)
+                    if ((edgeFlags & 256) != 0)
                     {
                         vlist[8] = lastXCache.C != -1 ? lastXCache.C : yCache_.D != -1 ? yCache_.D : GenerateVertex(0, 4);
                     }
 
-                    if ((EdgeFlags & 512) != 0)
+                    if ((edgeFlags & 512) != 0)
                     {
                         vlist[9] = yCache_.C != -1 ? yCache_.C : GenerateVertex(1, 5);
                         sideCache.C = vlist[9];
                     }
 
-                    if ((EdgeFlags & 1024) != 0)
+                    if ((edgeFlags & 1024) != 0)
                     {
                         vlist[10] = GenerateVertex(2, 6);
                         sideCache.D = vlist[10];
                         bottomCache.C = vlist[10];
                     }
 
-                    if ((EdgeFlags & 2048) != 0)
+                    if ((edgeFlags & 2048) != 0)
                     {
                         vlist[11] =
                             lastXCache.D != -1 ? lastXCache.D : GenerateVertex(3, 7);
@@ -494,7 +494,7 @@ public class MCArea : MonoBehaviour
                     yCache.Add(bottomCache);
                     zCache.Add(topCache);
 
-                    int j = 15 * cubeindex;
+                    int j = 15 * cubeIndex;
                     for (int i = 0; MCLookupTables.TriangleTable[j + i] != -1 && i < 15; i += 3)
                     {
                         int i1 = MCLookupTables.TriangleTable[j + i];

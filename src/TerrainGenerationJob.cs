@@ -104,7 +104,7 @@ public struct TerrainGenerationJob : IJob
 		NativeArray<int> cornerIndices = new NativeArray<int>(8, Allocator.Temp, NativeArrayOptions.ClearMemory); //index of voxel values
 		NativeArray<float> cornerDensities = new NativeArray<float>(8, Allocator.Temp, NativeArrayOptions.ClearMemory); //voxel values at the corners
 		NativeArray<float3> cornerNormals = new NativeArray<float3>(8, Allocator.Temp, NativeArrayOptions.ClearMemory); //normals at the corners
-		int yOffset = voxelSize.x * voxelSize.y;
+		int voxelSizeXY = voxelSize.x * voxelSize.y;
 
 		//generate tris
 		NativeArray<int> vertexIndices = new NativeArray<int>(12, Allocator.Temp, NativeArrayOptions.ClearMemory);
@@ -121,16 +121,16 @@ public struct TerrainGenerationJob : IJob
 			{
 				for (int x = 1; x < voxelSize.x - 2; x++)
 				{
-					int index = z * yOffset + y * voxelSize.x + x;
+					int index = z * voxelSizeXY + y * voxelSize.x + x;
 
 					cornerIndices[0] = index;
 					cornerIndices[1] = index + 1;
 					cornerIndices[2] = index + 1 + voxelSize.x;
 					cornerIndices[3] = index + voxelSize.x;
-					cornerIndices[4] = index + yOffset;
-					cornerIndices[5] = index + 1 + yOffset;
-					cornerIndices[6] = index + 1 + voxelSize.x + yOffset;
-					cornerIndices[7] = index + voxelSize.x + yOffset;
+					cornerIndices[4] = index + voxelSizeXY;
+					cornerIndices[5] = index + 1 + voxelSizeXY;
+					cornerIndices[6] = index + 1 + voxelSize.x + voxelSizeXY;
+					cornerIndices[7] = index + voxelSize.x + voxelSizeXY;
 
 					int cubeIndex = 0;
 					for (int i = 0; i < 8; i++)
@@ -153,13 +153,13 @@ public struct TerrainGenerationJob : IJob
 						}
 					}
 
-					int tableIndex = MCLookupTables.EdgeTable[cubeIndex];
-					if (tableIndex == 0)
+					int edgeFlags = MCLookupTables.EdgeTable[cubeIndex];
+					if (edgeFlags == 0)
 					{
 						if (lineBack.Length > 0 && index >= lineBack[0].index + voxelSize.x)
 							lineBack.RemoveAt(0);
 
-						if (lineUp.Length > 0 && index >= lineUp[0].index + yOffset)
+						if (lineUp.Length > 0 && index >= lineUp[0].index + voxelSizeXY)
 							lineUp.RemoveAt(0);
 
 						continue;
@@ -181,7 +181,7 @@ public struct TerrainGenerationJob : IJob
 					}
 
 					VertexCache lineUpBuff;
-					if (lineUp.Length > 0 && index == yOffset + lineUp[0].index)
+					if (lineUp.Length > 0 && index == voxelSizeXY + lineUp[0].index)
 					{
 						lineUpBuff = lineUp[0];
 						lineUp.RemoveAt(0);
@@ -197,40 +197,40 @@ public struct TerrainGenerationJob : IJob
 					}
 
 					//interpolate the points for every triangle in the cube
-					if ((tableIndex & 1) != 0)
+					if ((edgeFlags & 1) != 0)
 					{
 						int left = lineBackBuff.A != -1 ? lineBackBuff.A : lineUpBuff.A != -1 ? lineUpBuff.A : GenerateVertex(0, 1, cornerIndices, cornerDensities, cornerNormals);
 						vertexIndices[0] = left;
 					}
 
-					if ((tableIndex & 2) != 0)
+					if ((edgeFlags & 2) != 0)
 					{
 						int back = lineUpBuff.B != -1 ? lineUpBuff.B : GenerateVertex(1, 2, cornerIndices, cornerDensities, cornerNormals);
 						vertexIndices[1] = back;
 						currentVert.A = vertexIndices[1];
 					}
 
-					if ((tableIndex & 4) != 0)
+					if ((edgeFlags & 4) != 0)
 					{
 						int right = lineUpBuff.C != -1 ? lineUpBuff.C : GenerateVertex(3, 2, cornerIndices, cornerDensities, cornerNormals);
 						vertexIndices[2] = right;
 						currentVertUp.A = vertexIndices[2];
 					}
 
-					if ((tableIndex & 8) != 0)
+					if ((edgeFlags & 8) != 0)
 					{
 						int front = transfer.A != -1 ? transfer.A : lineUpBuff.D != -1 ? lineUpBuff.D : GenerateVertex(0, 3, cornerIndices, cornerDensities, cornerNormals);
 						vertexIndices[3] = front;
 					}
 
-					if ((tableIndex & 16) != 0)
+					if ((edgeFlags & 16) != 0)
 					{
 						int left2 = lineBackBuff.B != -1 ? lineBackBuff.B : GenerateVertex(4, 5, cornerIndices, cornerDensities, cornerNormals);
 						vertexIndices[4] = left2;
 						currentVertUpBack.A = vertexIndices[4];
 					}
 
-					if ((tableIndex & 32) != 0)
+					if ((edgeFlags & 32) != 0)
 					{
 						int back2 = GenerateVertex(5, 6, cornerIndices, cornerDensities, cornerNormals);
 						vertexIndices[5] = back2;
@@ -238,7 +238,7 @@ public struct TerrainGenerationJob : IJob
 						currentVertUpBack.B = vertexIndices[5];
 					}
 
-					if ((tableIndex & 64) != 0)
+					if ((edgeFlags & 64) != 0)
 					{
 						int right2 = GenerateVertex(7, 6, cornerIndices, cornerDensities, cornerNormals);
 						vertexIndices[6] = right2;
@@ -246,27 +246,27 @@ public struct TerrainGenerationJob : IJob
 						currentVertUpBack.C = vertexIndices[6];
 					}
 
-					if ((tableIndex & 128) != 0)
+					if ((edgeFlags & 128) != 0)
 					{
 						int front2 = transfer.B != -1 ? transfer.B : GenerateVertex(4, 7, cornerIndices, cornerDensities, cornerNormals);
 						vertexIndices[7] = front2;
 						currentVertUpBack.D = vertexIndices[7];
 					}
 
-					if ((tableIndex & 256) != 0)
+					if ((edgeFlags & 256) != 0)
 					{
 						int up = transfer.C != -1 ? transfer.C : lineBackBuff.D != -1 ? lineBackBuff.D : GenerateVertex(0, 4, cornerIndices, cornerDensities, cornerNormals);
 						vertexIndices[8] = up;
 					}
 
-					if ((tableIndex & 512) != 0)
+					if ((edgeFlags & 512) != 0)
 					{
 						int upBack = lineBackBuff.C != -1 ? lineBackBuff.C : GenerateVertex(1, 5, cornerIndices, cornerDensities, cornerNormals);
 						vertexIndices[9] = upBack;
 						currentVert.C = vertexIndices[9];
 					}
 
-					if ((tableIndex & 1024) != 0)
+					if ((edgeFlags & 1024) != 0)
 					{
 						int upRight = GenerateVertex(2, 6, cornerIndices, cornerDensities, cornerNormals);
 						vertexIndices[10] = upRight;
@@ -274,7 +274,7 @@ public struct TerrainGenerationJob : IJob
 						currentVertUp.C = vertexIndices[10];
 					}
 
-					if ((tableIndex & 2048) != 0)
+					if ((edgeFlags & 2048) != 0)
 					{
 						int upFront = transfer.D != -1 ? transfer.D : GenerateVertex(3, 7, cornerIndices, cornerDensities, cornerNormals);
 						vertexIndices[11] = upFront;
