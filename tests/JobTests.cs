@@ -188,7 +188,7 @@ public class JobTests
 	}
 }
 
-// Job 8: a public call, no scene needed
+// The heightmap fill is a public call: no scene needed
 public class HeightmapTest
 {
 	[Fact]
